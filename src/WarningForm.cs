@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace DorneNix.KillOutlook {
@@ -78,6 +79,17 @@ namespace DorneNix.KillOutlook {
             MouseMove += OnSplashMouseMove;
             MouseClick += OnSplashMouseClick;
             KeyDown += OnSplashKeyDown;
+        }
+
+        /// <summary>
+        /// Reads the splash drawn in the design space from the assembly into a bitmap of its own, so
+        /// the resource stream can be closed at once.
+        /// </summary>
+        private static Image LoadEmbeddedSplash() {
+            using (Stream stream = typeof(WarningForm).Assembly.GetManifestResourceStream("DorneNix.KillOutlook.Splash.png"))
+            using (Image image = Image.FromStream(stream)) {
+                return new Bitmap(image);
+            }
         }
 
         private Button CreateActionButton(string text, Point location) {
