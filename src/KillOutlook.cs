@@ -191,6 +191,8 @@ namespace DorneNix.KillOutlook
             // with OK.
             AcceptButton = close;
             CancelButton = close;
+            // A focused button takes Enter before AcceptButton does, so Close holds the first focus.
+            ActiveControl = close;
         }
     }
 }

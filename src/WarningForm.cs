@@ -69,6 +69,8 @@ namespace DorneNix.KillOutlook {
             // Escape closes the form and Enter triggers Continue.
             CancelButton = cancelButton;
             AcceptButton = continueButton;
+            // A focused button takes Enter before AcceptButton does, so Continue holds the first focus.
+            ActiveControl = continueButton;
 
             // A control added later sits behind earlier ones, so without these calls the footer
             // mask would hide the buttons.

@@ -54,6 +54,20 @@ namespace DorneNix.KillOutlook.Tests {
             }
         }
 
+        [Fact]
+        public void EnterRunsContinueAndClosesTheCompletionDialog() {
+            string report = null;
+            List<string> leftOpen = Run(
+                form => Press(form, Keys.Return),
+                form => {
+                    CompletionForm completion = Application.OpenForms.OfType<CompletionForm>().Single();
+                    report = completion.Controls.OfType<Label>().Last().Text;
+                    Press(completion, Keys.Return);
+                });
+            Assert.StartsWith("No Outlook processes were running.", report);
+            Assert.Empty(leftOpen);
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
