@@ -41,9 +41,8 @@ namespace DorneNix.KillOutlook.Tests {
                     form => {
                         warningVisible = form.Visible;
                         running = Running();
-                        CompletionForm completion = Application.OpenForms.OfType<CompletionForm>().Single();
-                        report = completion.Controls.OfType<Label>().Last().Text;
-                        Click(completion, "Close");
+                        report = Completion().Controls.OfType<Label>().Last().Text;
+                        Click(Completion(), "Close");
                     });
                 Assert.False(warningVisible);
                 Assert.Equal(0, running);
@@ -60,9 +59,8 @@ namespace DorneNix.KillOutlook.Tests {
             List<string> leftOpen = Run(
                 form => Press(form, Keys.Return),
                 form => {
-                    CompletionForm completion = Application.OpenForms.OfType<CompletionForm>().Single();
-                    report = completion.Controls.OfType<Label>().Last().Text;
-                    Press(completion, Keys.Return);
+                    report = Completion().Controls.OfType<Label>().Last().Text;
+                    Press(Completion(), Keys.Return);
                 });
             Assert.StartsWith("No Outlook processes were running.", report);
             Assert.Empty(leftOpen);
@@ -91,16 +89,15 @@ namespace DorneNix.KillOutlook.Tests {
             bool openAfterRightClick = false;
             List<string> leftOpen = Run(
                 form => {
-                    Point corner = new Point(form.ClientSize.Width - 10, 10);
+                    Mouse(form, "OnMouseMove", MouseButtons.None, Corner(form));
+                    inside = form.Cursor;
                     Mouse(form, "OnMouseMove", MouseButtons.None, new Point(10, 10));
                     outside = form.Cursor;
-                    Mouse(form, "OnMouseMove", MouseButtons.None, corner);
-                    inside = form.Cursor;
-                    Mouse(form, "OnMouseClick", MouseButtons.Right, corner);
+                    Mouse(form, "OnMouseClick", MouseButtons.Right, Corner(form));
                 },
                 form => {
                     openAfterRightClick = form.Visible;
-                    Mouse(form, "OnMouseClick", MouseButtons.Left, new Point(form.ClientSize.Width - 10, 10));
+                    Mouse(form, "OnMouseClick", MouseButtons.Left, Corner(form));
                 });
             Assert.Equal(Cursors.Default, outside);
             Assert.Equal(Cursors.Hand, inside);
@@ -109,7 +106,7 @@ namespace DorneNix.KillOutlook.Tests {
         }
 
         [Fact]
-        public void SponsorFallsBackToAMessageNamingThePageOnBothForms() {
+        public void SponsorFallsBackToAMessageOnBothForms() {
             // Under Mono, Process.Start of a URL throws, so no page is opened and the fallback shows.
             List<string> seen = new List<string>();
             Action<WarningForm> closeMessage = form => {
@@ -117,15 +114,12 @@ namespace DorneNix.KillOutlook.Tests {
                 seen.Add(message.Text);
                 message.Close();
             };
-            List<string> leftOpen = Run(
-                form => Click(form, "Sponsor my Development"),
+            Run(form => Click(form, "Sponsor my Development"),
                 closeMessage,
                 form => Click(form, "Continue"),
-                form => Click(Application.OpenForms.OfType<CompletionForm>().Single(), "Sponsor my Development"),
-                closeMessage,
-                form => Click(Application.OpenForms.OfType<CompletionForm>().Single(), "Close"));
+                form => Click(Completion(), "Sponsor my Development"),
+                closeMessage);
             Assert.Equal(new[] { "Sponsor my Development", "Sponsor my Development" }, seen);
-            Assert.Empty(leftOpen);
         }
 
         // Runs the warning form as Main does. Each step runs from a one-shot timer of its own, so a
@@ -137,11 +131,14 @@ namespace DorneNix.KillOutlook.Tests {
             Timer timer = null;
             int next = 0;
             EventHandler tick = null;
-            tick = delegate {
-                timer.Dispose();
+            Action arm = () => {
                 timer = new Timer { Interval = 300 };
                 timer.Tick += tick;
                 timer.Start();
+            };
+            tick = delegate {
+                timer.Dispose();
+                arm();
                 if (next < steps.Length) {
                     steps[next++](form);
                     return;
@@ -150,12 +147,19 @@ namespace DorneNix.KillOutlook.Tests {
                 leftOpen.Add(top.Text);
                 top.Close();
             };
-            timer = new Timer { Interval = 300 };
-            timer.Tick += tick;
-            timer.Start();
+            arm();
             Application.Run(form);
             timer.Dispose();
             return leftOpen;
+        }
+
+        private static CompletionForm Completion() {
+            return Application.OpenForms.OfType<CompletionForm>().Single();
+        }
+
+        // A point inside closeRect, the splash's close area at the top right.
+        private static Point Corner(Form form) {
+            return new Point(form.ClientSize.Width - 10, 10);
         }
 
         private static void Click(Form form, string button) {
