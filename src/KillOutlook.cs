@@ -16,8 +16,8 @@ namespace DorneNix.KillOutlook
         private Point ToDesign(Point p)
         {
             return new Point(
-                (int)Math.Round(p.X * 1536.0 / ClientSize.Width),
-                (int)Math.Round(p.Y * 1024.0 / ClientSize.Height));
+                (int)Math.Round((double)p.X * DesignWidth / ClientSize.Width),
+                (int)Math.Round((double)p.Y * DesignHeight / ClientSize.Height));
         }
 
         private void OnSplashMouseMove(object sender, MouseEventArgs e)
