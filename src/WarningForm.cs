@@ -47,8 +47,8 @@ namespace DorneNix.KillOutlook {
             // scaled. At width 1032, firstX = (1032 - 666) / 2 = 183.
             int buttonWidth = 210;
             int buttonGap = 18;
-            int totalButtons = (buttonWidth * 3) + (buttonGap * 2);
-            int firstX = (ClientSize.Width - totalButtons) / 2;
+            int rowWidth = (buttonWidth * 3) + (buttonGap * 2);
+            int firstX = (ClientSize.Width - rowWidth) / 2;
             int buttonY = ScalePoint(0, 790).Y;
 
             Button cancelButton = CreateActionButton("Cancel", new Point(firstX, buttonY));
