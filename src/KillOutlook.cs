@@ -24,16 +24,14 @@ namespace DorneNix.KillOutlook
         {
             // Only the cursor changes here; the click handler repeats the same test, so hover and
             // click always agree on the close area.
-            var p = ToDesign(e.Location);
-            Cursor = closeRect.Contains(p) ? Cursors.Hand : Cursors.Default;
+            Cursor = closeRect.Contains(ToDesign(e.Location)) ? Cursors.Hand : Cursors.Default;
         }
 
         private void OnSplashMouseClick(object sender, MouseEventArgs e)
         {
             // Right and middle clicks inside the close area are ignored.
             if (e.Button != MouseButtons.Left) return;
-            var p = ToDesign(e.Location);
-            if (closeRect.Contains(p)) Close();
+            if (closeRect.Contains(ToDesign(e.Location))) Close();
         }
 
         private void OnSplashKeyDown(object sender, KeyEventArgs e)
@@ -71,8 +69,7 @@ namespace DorneNix.KillOutlook
 
             foreach (string target in targets)
             {
-                Process[] processes = Process.GetProcessesByName(target);
-                foreach (Process process in processes)
+                foreach (Process process in Process.GetProcessesByName(target))
                 {
                     try
                     {
